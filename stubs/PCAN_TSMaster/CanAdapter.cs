@@ -10,7 +10,7 @@ namespace PCAN_TSMaster
     {
         private bool opened;
 
-        public bool Open(uint channel, uint bitRate, bool listenOnly)
+        public bool Open(uint channel, uint bitRate)
         {
             opened = bitRate > 0;
             return opened;

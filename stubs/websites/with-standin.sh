@@ -10,14 +10,9 @@ state=$(mktemp -d)
 python3 "$here/standin.py" --state "$state" &
 pid=$!
 trap 'kill $pid 2>/dev/null; wait $pid 2>/dev/null; rm -rf "$state"' EXIT
-for _ in $(seq 300); do
-  [ -s "$state/port" ] && break
-  kill -0 $pid 2>/dev/null || { echo "with-standin.sh: the stand-in did not start" >&2; exit 1; }
-  sleep 0.1
-done
+for _ in $(seq 300); do [ -s "$state/port" ] && break; sleep 0.1; done
 [ -s "$state/port" ] || { echo "with-standin.sh: the stand-in did not start" >&2; exit 1; }
 XDG_CONFIG_HOME="$state/config" cert-sync --quiet --user "$state/ca.pem" >/dev/null
 set +e
 http_proxy="http://127.0.0.1:$(cat "$state/port")" XDG_CONFIG_HOME="$state/config" "$@"
-status=$?
-exit $status
+exit $?

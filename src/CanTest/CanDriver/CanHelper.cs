@@ -31,7 +31,7 @@ namespace CanTest.CanDriver
         {
             for (int i = 0; i < kinds.Length; i++)
             {
-                if (adapters[i].Open(channel, (uint)config.CanBaud * 1000, config.Mode != CanWorkMode.Normal))
+                if (adapters[i].Open(channel, (uint)config.CanBaud * 1000))
                 {
                     adapter = adapters[i];
                     DeviceType = kinds[i];
