@@ -25,6 +25,7 @@ namespace WindowsFormsApp1
             }
             catch
             {
+                num = -1;
             }
             return num;
         }
@@ -67,16 +68,23 @@ namespace WindowsFormsApp1
             Encoding encodeISO = Encoding.GetEncoding("ISO-8859-1");
             CInfo cinfo = new CInfo();
             cinfo.Start("download_log.txt");
-            cinfo.WriteLine("Download:  " + itu_name);
-            Downloader.post_request("https://www.mwlist.org/ul_connpost.php?guest=true&sprache=de", "", "step1.html", registered_cc, encodeISO);
-            Downloader.post_request("https://www.mwlist.org/ul_frameset.php", "nubs=on", "step2.html", registered_cc, encodeISO);
-            for (int index = 0; index < 100; ++index)
+            try
             {
-                cinfo.WriteLine("Part: " + index.ToString());
-                string url = "https://www.mwlist.org/ul_ukwliste.php?itu=" + itu_name + "&clToSort=frequency&startValue=" + ((long)(index * 1000 + 1)).ToString() + "&nrOfValues=1000&lastClicked=frequency";
-                string filename1 = filename + "_" + itu_name + "_" + index.ToString("00") + ".html";
-                if (Downloader.post_request(url, "", filename1, registered_cc, encodeISO) < 1000000L)
-                    break;
+                cinfo.WriteLine("Download:  " + itu_name);
+                Downloader.post_request("https://www.mwlist.org/ul_connpost.php?guest=true&sprache=de", "", "step1.html", registered_cc, encodeISO);
+                Downloader.post_request("https://www.mwlist.org/ul_frameset.php", "nubs=on", "step2.html", registered_cc, encodeISO);
+                for (int index = 0; index < 100; ++index)
+                {
+                    cinfo.WriteLine("Part: " + index.ToString());
+                    string url = "https://www.mwlist.org/ul_ukwliste.php?itu=" + itu_name + "&clToSort=frequency&startValue=" + ((long)(index * 1000 + 1)).ToString() + "&nrOfValues=1000&lastClicked=frequency";
+                    string filename1 = filename + "_" + itu_name + "_" + index.ToString("00") + ".html";
+                    if (Downloader.post_request(url, "", filename1, registered_cc, encodeISO) < 1000000L)
+                        break;
+                }
+            }
+            finally
+            {
+                cinfo.Close();
             }
         }
 
@@ -86,20 +94,26 @@ namespace WindowsFormsApp1
             Encoding encodeISO = Encoding.GetEncoding("ISO-8859-1");
             CInfo cinfo = new CInfo();
             cinfo.Start("download_log.txt");
-            cinfo.WriteLine("Download: " + list_type + " " + itu_name);
-            Downloader.post_request("https://www.fmlist.org/ul_connpost.php?guest=true&sprache=de", "", "step1.html", registered_cc, encodeISO);
-            Downloader.post_request("https://www.fmlist.org/ul_frameset.php", "nubs=on", "step2.html", registered_cc, encodeISO);
-            for (int index = 0; index < 100; ++index)
+            try
             {
-                cinfo.WriteLine("Part: " + index.ToString());
-                string url = "https://www.fmlist.org/" + list_type + ".php?itu=" + itu_name + "&clToSort=frequency&startValue=" + ((long)(index * 1000 + 1)).ToString() + "&nrOfValues=1000&lastClicked=frequency";
-                string filename1 = filename + "_" + list_type + "_" + itu_name + "_" + index.ToString() + ".html";
-                long num = Downloader.post_request(url, "", filename1, registered_cc, encodeISO);
-                cinfo.WriteLine("Done.");
-                if (num < 100000L)
-                    break;
+                cinfo.WriteLine("Download: " + list_type + " " + itu_name);
+                Downloader.post_request("https://www.fmlist.org/ul_connpost.php?guest=true&sprache=de", "", "step1.html", registered_cc, encodeISO);
+                Downloader.post_request("https://www.fmlist.org/ul_frameset.php", "nubs=on", "step2.html", registered_cc, encodeISO);
+                for (int index = 0; index < 100; ++index)
+                {
+                    cinfo.WriteLine("Part: " + index.ToString());
+                    string url = "https://www.fmlist.org/" + list_type + ".php?itu=" + itu_name + "&clToSort=frequency&startValue=" + ((long)(index * 1000 + 1)).ToString() + "&nrOfValues=1000&lastClicked=frequency";
+                    string filename1 = filename + "_" + list_type + "_" + itu_name + "_" + index.ToString() + ".html";
+                    long num = Downloader.post_request(url, "", filename1, registered_cc, encodeISO);
+                    cinfo.WriteLine("Done.");
+                    if (num < 100000L)
+                        break;
+                }
             }
-            cinfo.Close();
+            finally
+            {
+                cinfo.Close();
+            }
         }
 
         public static void fmlist_registered(string filename, string list_type, string itu_name)
@@ -133,6 +147,8 @@ namespace WindowsFormsApp1
             webClient.DownloadFile("http://www.hfcc.org/data/", "hfcc_page.html");
 
             webClient.DownloadFile("http://www.hfcc.org/data/" + Downloader.hfcc_parse_for_newest_data(), "hfcc_data.zip");
+            if (Directory.Exists("hfcc_data"))
+                Directory.Delete("hfcc_data", true);
             ZipFile.ExtractToDirectory("hfcc_data.zip", "hfcc_data");
         }
 
@@ -164,7 +180,7 @@ namespace WindowsFormsApp1
             int num1 = 0;
             int num2 = -1;
             int index = 0;
-            while (index < val.Length - 1)
+            while (index < val.Length)
             {
                 int num3 = val[index];
                 bool num4 = num3 >= 48 && num3 <= 57;

@@ -1,13 +1,19 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using WindowsFormsApp1;
 using Xunit;
 
 namespace DownloadTool.Tests
 {
     /// <summary>
     /// Runs the built DownloadTool.exe under mono, one command a run, through the web-site
-    /// stand-in (stubs/websites/with-standin.sh) on data that each test writes.
+    /// stand-in (stubs/websites/with-standin.sh) on data that each test writes; what a run can't
+    /// show is called in this process through the stand-in (standin.py) started here.
     /// </summary>
     public class CommandTests : IDisposable
     {
@@ -85,14 +91,37 @@ namespace DownloadTool.Tests
             Assert.Equal("Read me\n", ReadWork("eibi_readme.text"));
         }
 
+        [Fact]
+        public void MwlistGuestClosesItsLog()
+        {
+            WriteData("www.mwlist.org/ul_ukwliste.csv", Stations);
+
+            RunInProcess(() => Downloader.mwlist_guest("mwlist_guest", "F"));
+
+            using (new FileStream(Path.Combine(work, "download_log.txt"), FileMode.Append, FileAccess.Write, FileShare.None))
+            {
+            }
+        }
+
+        [Fact]
+        public void HfccExtractsTheNewestDataAgainOnASecondRun()
+        {
+            WriteData("www.hfcc.org/data/index.html",
+                "<html><body>\n<p><A HREF=\"a25allx2.zip\">A25</A></p>\n<p><A HREF=\"a26allx2.zip\">A26</A></p>\n</body></html>\n");
+            WriteZip("www.hfcc.org/data/a25allx2.zip", "a25.txt");
+            WriteZip("www.hfcc.org/data/a26allx2.zip", "a26.txt");
+
+            RunInProcess(Downloader.hfcc);
+            RunInProcess(Downloader.hfcc);
+
+            Assert.Equal(new[] { "a26.txt" }, Directory.GetFiles(Path.Combine(work, "hfcc_data")).Select(Path.GetFileName));
+        }
+
         private int Run(params string[] args)
         {
-            string root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "stubs", "websites", "with-standin.sh")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             var start = new ProcessStartInfo("bash")
             {
-                Arguments = "\"" + Path.Combine(root, "stubs", "websites", "with-standin.sh") + "\" mono \""
+                Arguments = "\"" + Path.Combine(Stubs(), "with-standin.sh") + "\" mono \""
                     + Path.Combine(AppContext.BaseDirectory, "DownloadTool.exe") + "\" " + string.Join(" ", args),
                 WorkingDirectory = work,
                 UseShellExecute = false,
@@ -105,11 +134,56 @@ namespace DownloadTool.Tests
             }
         }
 
+        private void RunInProcess(Action download)
+        {
+            string state = NewFolder();
+            var start = new ProcessStartInfo("python3",
+                "\"" + Path.Combine(Stubs(), "standin.py") + "\" --state \"" + state + "\" --data \"" + data + "\"")
+            {
+                UseShellExecute = false,
+            };
+            string folder = Environment.CurrentDirectory;
+            using (Process standIn = Process.Start(start))
+            {
+                try
+                {
+                    while (!File.Exists(Path.Combine(state, "port")))
+                        Thread.Sleep(100);
+                    WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", int.Parse(File.ReadAllText(Path.Combine(state, "port"))));
+                    // The stand-in's certificates are signed by a CA that it has just made.
+                    ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                    Environment.CurrentDirectory = work;
+                    download();
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = folder;
+                    standIn.Kill();
+                    standIn.WaitForExit();
+                    Directory.Delete(state, true);
+                }
+            }
+        }
+
+        private static string Stubs()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "websites", "with-standin.sh")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            return Path.Combine(root, "stubs", "websites");
+        }
+
         private void WriteData(string name, string text)
         {
             string path = Path.Combine(data, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
+        }
+
+        private void WriteZip(string name, string entry)
+        {
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(data, name), ZipArchiveMode.Create))
+                zip.CreateEntry(entry);
         }
 
         private string ReadWork(string name)
