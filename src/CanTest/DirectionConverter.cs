@@ -19,11 +19,11 @@ namespace CanTest
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Returns a boxed int; any text other than "RX" becomes 1.
+            // Returns a boxed uint; any text other than "RX" becomes 1.
             if((string)value=="RX")
-               return 0;
+               return 0u;
            else
-               return 1;
+               return 1u;
         }
     }
 
@@ -43,9 +43,9 @@ namespace CanTest
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if ((string)value == (string)Application.Current.FindResource("canMsgDataFormat"))
-                return 0;
+                return (byte)0;
             else
-                return 1;
+                return (byte)1;
         }
     }
 
@@ -64,9 +64,9 @@ namespace CanTest
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if ((string)value == (string)Application.Current.FindResource("canMsgSTDType"))
-                return 0;
+                return (byte)0;
             else
-                return 1;
+                return (byte)1;
         }
     }
     //CanMsgDataConvert

@@ -206,7 +206,7 @@ namespace CanTest
         {
             // temp holds the bits below the field so they survive the rebuild.
             int temp = data % (1 << ((index + 1) - count));
-            return (byte)(((data >> (index + 1) << count) + value << index) + temp); ;
+            return (byte)(((data >> (index + 1) << count) + value << (index + 1 - count)) + temp); ;
         }
 
         public static bool TestBit(byte data, byte index)

@@ -358,8 +358,8 @@ namespace CanTest.UpdateProtocol
                 // update stops before anything is written.
                 if(McuType != GetMcuTypeFromBinData(Data))
                 {
-                    MainWindow.dataModels.StatusMsg = (string)App.Current.FindResource("MsgFileFormatError");
                     UpdateError();
+                    MainWindow.dataModels.StatusMsg = (string)App.Current.FindResource("MsgFileFormatError");
                     return;
                 }
 
@@ -474,7 +474,7 @@ namespace CanTest.UpdateProtocol
 
         private void Verify()
         {
-            MainWindow.canHelper.CanDeviceSetFilter(VerifyRsCMD.CanId, VerifyCMD.IsExtend); //设置过滤器
+            MainWindow.canHelper.CanDeviceSetFilter(VerifyRsCMD.CanId, VerifyRsCMD.IsExtend); //设置过滤器
 
             try
             {

@@ -63,6 +63,7 @@ namespace CanTest.UpdateProtocol
                 catch
                 {
                     UpdateError();
+                    return CanUpdateProtocol.None;
                 }
             }
 

@@ -22,8 +22,7 @@ namespace CanTest.UpdateProtocol
 
         /// <summary>
         /// This matches a byte sequence anywhere in the incoming serial stream. A mismatched byte
-        /// resets progress to 0. That reset can miss a match that starts in the middle of a partial
-        /// one.
+        /// restarts the match, as its first byte where it equals the sequence's first byte.
         /// </summary>
         private bool WaitForRes(byte[] res, int msCount) //Serial(Serial结果验证专用)
         {
@@ -43,7 +42,7 @@ namespace CanTest.UpdateProtocol
                     }
                     else
                     {
-                        index = 0;
+                        index = MainWindow.spHelper.DataBuffer[0] == res[0] ? 1 : 0;
                     }
                     MainWindow.spHelper.DataBuffer.PopFront();
                     if (index == dataLen)
