@@ -7,16 +7,15 @@ namespace WindowsFormsApp1
         [STAThread]
         private static void Main(string[] args)
         {
-            string filename = args[0];
-            if (filename == "airspy_server")
+            string command = args[0];
+            if (command == "airspy_server")
                 Downloader.Download_file("airspy_server.txt", "https://airspy.com/directory/status.json", "test2", 1000);
-            if (filename == "fmlist_guest")
-                Downloader.fmlist_guest(filename, args[1], args[2]);
-            if (filename == "mwlist_guest")
-                Downloader.mwlist_guest(filename, args[1]);
-            if (!(filename == "eibi"))
-                return;
-            Downloader.eibi();
+            if (command == "fmlist_guest")
+                Downloader.fmlist_guest(command, args[1], args[2]);
+            if (command == "mwlist_guest")
+                Downloader.mwlist_guest(command, args[1]);
+            if (command == "eibi")
+                Downloader.eibi();
         }
     }
 }
