@@ -56,7 +56,7 @@ namespace CanTest
         {
             get
             {
-                return _canMsgList; ;
+                return _canMsgList;
             }
             set
             {
@@ -101,8 +101,8 @@ namespace CanTest
                  {
                      case 0: FramePage = new Uri("DeviceConfigSerial.xaml", UriKind.Relative);
                         SerialPortName.Clear();
-                        string[] PortName = SerialPort.GetPortNames();
-                         foreach (string str in PortName)
+                        string[] portNames = SerialPort.GetPortNames();
+                         foreach (string str in portNames)
                             SerialPortName.Add(str);
                         CurrentSerialPortIndex = 0;
                         CurrentSerialBaudRateIndex = 3; break;
@@ -250,16 +250,16 @@ namespace CanTest
         }
 
         //升级的标志ID是不是扩展ID
-        private bool _IsExtendId;
+        private bool _isExtendId;
         public bool IsExtendId
         {
             get
             {
-                return _IsExtendId;
+                return _isExtendId;
             }
             set
             {
-                _IsExtendId = value;
+                _isExtendId = value;
                 RaisePropertyChanged("IsExtendId");
             }
         }
@@ -748,13 +748,13 @@ namespace CanTest
             CurrentSerialBaudRateIndex = 3;
 
             // Inserting a rate ahead of CAN250K changes what the default index 3 selects.
-            DeviceBaudRate.Add(CanDriver.CanBaudRateType.CAN50K);
-            DeviceBaudRate.Add(CanDriver.CanBaudRateType.CAN100K);
-            DeviceBaudRate.Add(CanDriver.CanBaudRateType.CAN125K);
-            DeviceBaudRate.Add(CanDriver.CanBaudRateType.CAN250K);
-            DeviceBaudRate.Add(CanDriver.CanBaudRateType.CAN500K);
-            DeviceBaudRate.Add(CanDriver.CanBaudRateType.CAN800K);
-            DeviceBaudRate.Add(CanDriver.CanBaudRateType.CAN1000K);
+            DeviceBaudRate.Add(CanBaudRateType.CAN50K);
+            DeviceBaudRate.Add(CanBaudRateType.CAN100K);
+            DeviceBaudRate.Add(CanBaudRateType.CAN125K);
+            DeviceBaudRate.Add(CanBaudRateType.CAN250K);
+            DeviceBaudRate.Add(CanBaudRateType.CAN500K);
+            DeviceBaudRate.Add(CanBaudRateType.CAN800K);
+            DeviceBaudRate.Add(CanBaudRateType.CAN1000K);
 
             CurrentDeviceBaudRateIndex = 3;  //默认选择波特率250kbps
 

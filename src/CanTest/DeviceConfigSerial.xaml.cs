@@ -23,8 +23,8 @@ namespace CanTest
             // The list is rebuilt on each opening so ports that appeared later are offered; the
             // selection falls back to the first port.
             CanTest.MainWindow.dataModels.SerialPortName.Clear();
-            string[] PortName = SerialPort.GetPortNames();
-            foreach (string str in PortName)
+            string[] portNames = SerialPort.GetPortNames();
+            foreach (string str in portNames)
             {
                 CanTest.MainWindow.dataModels.SerialPortName.Add(str);
             }

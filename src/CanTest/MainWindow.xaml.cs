@@ -220,7 +220,7 @@ namespace CanTest
         {
             // The flag is flipped first and then the dictionary for its new value is loaded, e.g.
             // false (Chinese) becomes true and en_US.xaml is loaded.
-            dataModels.ChangeLanguage = dataModels.ChangeLanguage ? false : true;
+            dataModels.ChangeLanguage = !dataModels.ChangeLanguage;
 
             if (dataModels.ChangeLanguage == true)
             {
@@ -341,8 +341,8 @@ namespace CanTest
                         canUpdate.CanTxID = (uint)dataModels.UpdateTxID;
                         // One IsExtendId setting drives both directions, so receive and transmit
                         // IDs are always both standard or both extended.
-                        canUpdate.IsCanRxExtern = dataModels.IsExtendId;
-                        canUpdate.IsCanTxExtern = dataModels.IsExtendId;
+                        canUpdate.IsCanRxExtend = dataModels.IsExtendId;
+                        canUpdate.IsCanTxExtend = dataModels.IsExtendId;
                         updateThread = new Thread(canUpdate.UpdateProcess);
                         updateThread.IsBackground = true;
                         updateThread.Start();

@@ -32,7 +32,6 @@ namespace CanTest
         public static byte[] StringToHex(string input)
         {
             string input2 = input.Replace(" ", "");
-            input2 = input.Replace(" ", "");
             input2 = input2.Replace(",", "");
             input2 = input2.Replace("\r", "");
             input2 = input2.Replace("\n", "");
@@ -206,7 +205,7 @@ namespace CanTest
         {
             // temp holds the bits below the field so they survive the rebuild.
             int temp = data % (1 << ((index + 1) - count));
-            return (byte)(((data >> (index + 1) << count) + value << (index + 1 - count)) + temp); ;
+            return (byte)(((data >> (index + 1) << count) + value << (index + 1 - count)) + temp);
         }
 
         public static bool TestBit(byte data, byte index)

@@ -171,7 +171,7 @@ namespace CanTest.UpdateProtocol
         {
             // The filter is set before the buffer is cleared and the frame sent, so only frames
             // carrying the reply ID collect while WaitForRes runs.
-            MainWindow.canHelper.CanDeviceSetFilter(HandshakeRsCMD.CanId, true);
+            MainWindow.canHelper.CanDeviceSetFilter(HandshakeRsCMD.CanId, HandshakeRsCMD.IsExtend);
             try
             {
                 // Clearing drops frames left from an earlier step, so an old reply cannot satisfy
@@ -194,7 +194,7 @@ namespace CanTest.UpdateProtocol
         }
         void EraseFlash()
         {
-            MainWindow.canHelper.CanDeviceSetFilter(EraseRsCMD.CanId, true);
+            MainWindow.canHelper.CanDeviceSetFilter(EraseRsCMD.CanId, EraseRsCMD.IsExtend);
             try
             {
                 MainWindow.canHelper.CanMsgFrameRxBuffer.Clear();
@@ -218,11 +218,11 @@ namespace CanTest.UpdateProtocol
         }
         void Start()
         {
-            MainWindow.canHelper.CanDeviceSetFilter(StartRsCMD.CanId, true);
+            MainWindow.canHelper.CanDeviceSetFilter(StartRsCMD.CanId, StartRsCMD.IsExtend);
             try
             {
                 MainWindow.canHelper.CanMsgFrameRxBuffer.Clear();
-                MainWindow.canHelper.CanSendData(StartCMD.CanId, true, StartCMD.Data);
+                MainWindow.canHelper.CanSendData(StartCMD.CanId, StartCMD.IsExtend, StartCMD.Data);
                 if (WaitForRes(StartRsCMD, msTimeOutCount))
                 {
                     updateState = UpdateState.transData;
@@ -247,7 +247,7 @@ namespace CanTest.UpdateProtocol
                 UpdateError();
                 return;
             }
-            MainWindow.canHelper.CanDeviceSetFilter(TransRsCMD.CanId, true);
+            MainWindow.canHelper.CanDeviceSetFilter(TransRsCMD.CanId, TransRsCMD.IsExtend);
             List<byte[]> frameList = ConvertDataToFrame(Data);
             try
             {

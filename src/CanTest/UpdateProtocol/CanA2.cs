@@ -96,12 +96,12 @@ namespace CanTest.UpdateProtocol
 
             //调用初始化方法
             CanTxID = 1638;
-            IsCanTxExtern = false;
+            IsCanTxExtend = false;
             CanRxID = 1639;
-            IsCanRxExtern = false;
+            IsCanRxExtend = false;
             // The defaults are standard 11-bit IDs 1638 for transmit and 1639 for receive, with
             // the filter off. CanUpdateMain re-inits with its own IDs before probing.
-            CanA2Init(CanTxID, IsCanTxExtern, CanRxID, IsCanRxExtern,false);
+            CanA2Init(CanTxID, IsCanTxExtend, CanRxID, IsCanRxExtend,false);
         }
 
         public MCU_Type McuType { get => mcuType; set => mcuType = value; }
@@ -138,9 +138,9 @@ namespace CanTest.UpdateProtocol
         public void CanA2Init(uint canTxId, bool isCanTxExtend, uint canRxId, bool isCanRxExtend ,bool isFilterEnable)
         {
             CanTxID = canTxId;
-            IsCanTxExtern = isCanTxExtend;
+            IsCanTxExtend = isCanTxExtend;
             CanRxID = canRxId;
-            IsCanRxExtern = isCanRxExtend;
+            IsCanRxExtend = isCanRxExtend;
 
             handshakeCMD.CanId = canTxId;
             handshakeCMD.IsExtend = isCanTxExtend;
@@ -285,7 +285,6 @@ namespace CanTest.UpdateProtocol
             updateState = UpdateState.end;
             MainWindow.canHelper.CanDeviceDisableFilter();
             MainWindow.dataModels.StatusMsg = (string)App.Current.FindResource("MsgUpdateError");
-            return;
         }
 
         /// <summary>
@@ -453,7 +452,7 @@ namespace CanTest.UpdateProtocol
                     {
                         // Progress is the fraction of frames acked, from 0 to 1. For example, 11
                         // frames with 5 acked gives about 0.45.
-                        MainWindow.dataModels.UpdatePercentageValue = ((double)(i + 1)) / ((double)dataFrames.Count);
+                        MainWindow.dataModels.UpdatePercentageValue = (i + 1d) / dataFrames.Count;
                     }
                     else
                     {

@@ -16,8 +16,8 @@ namespace CanTest.UpdateProtocol
 
         public uint CanRxID { get; set; }
         public uint CanTxID { get; set; }
-        public bool IsCanRxExtern { get; set; }
-        public bool IsCanTxExtern { get; set; }
+        public bool IsCanRxExtend { get; set; }
+        public bool IsCanTxExtend { get; set; }
         public int msTimeOutCount { get; set; }
         public int msEraseTimeOutCount { get; set; }
 
@@ -42,15 +42,14 @@ namespace CanTest.UpdateProtocol
             // This is a table-less reflected CRC-32. The caller supplies the seed, and no final
             // inversion is applied. Called with seed 0, empty input returns 0.
             uint len;
-            uint buff2_rshift_8;
-            uint irc = crc;
+            uint tableIndex;
             for (len = size; len != 0; len--) //len==0 exec break
             {
-                buff2_rshift_8 = irc & 0xFF;
-                buff2_rshift_8 = buf[index++] ^ buff2_rshift_8;
-                irc = (CRC32_Init(buff2_rshift_8) ^ (irc >> 8));
+                tableIndex = crc & 0xFF;
+                tableIndex = buf[index++] ^ tableIndex;
+                crc = (CRC32_Init(tableIndex) ^ (crc >> 8));
             }
-            return irc;
+            return crc;
         }
 
         public UInt32 CRC32_Init(uint num)
@@ -105,19 +104,19 @@ namespace CanTest.UpdateProtocol
         /// these must also match the payload prefix. A wrong prefix fails at once without waiting
         /// further.
         /// </summary>
-        public virtual bool WaitForRes(uint canId, bool isExtern, byte[] data, int msCount, ref byte[] resData) //等待带返回数据验证的接收函数[CAN发送]
+        public virtual bool WaitForRes(uint canId, bool isExtend, byte[] data, int msCount, ref byte[] resData) //等待带返回数据验证的接收函数[CAN发送]
         {
 
             bool result = false;  //声明一个表示返回值的变量
             resData = null;      //将引用外部的resData值清0
             int index = 0;
-            Stopwatch timer1 = Stopwatch.StartNew();
-            while (timer1.ElapsedMilliseconds < msCount)
+            Stopwatch timer = Stopwatch.StartNew();
+            while (timer.ElapsedMilliseconds < msCount)
             {
                 if (MainWindow.canHelper.CanMsgFrameRxBuffer.IsEmpty == false)
                 {
                     if (MainWindow.canHelper.CanMsgFrameRxBuffer[0].id == canId
-                        && MainWindow.canHelper.CanMsgFrameRxBuffer[0].IsExtend == isExtern
+                        && MainWindow.canHelper.CanMsgFrameRxBuffer[0].IsExtend == isExtend
                         && MainWindow.canHelper.CanMsgFrameRxBuffer[0].dlc >= (uint)data.Length)  //ID和FrameType和数据长度判断
                     {
                         // resData keeps the whole received frame, including bytes past the prefix,
@@ -147,8 +146,8 @@ namespace CanTest.UpdateProtocol
                     MainWindow.canHelper.CanMsgFrameRxBuffer.PopFront();
                     if (index == data.Length)
                     {
-                        timer1.Reset();
-                        timer1.Stop();
+                        timer.Reset();
+                        timer.Stop();
                         // After a match the rest of the buffer is cleared, so stale replies cannot
                         // satisfy the next step.
                         MainWindow.canHelper.CanMsgFrameRxBuffer.Clear();
@@ -157,15 +156,15 @@ namespace CanTest.UpdateProtocol
                     }
                 }
             }
-            timer1.Reset();
-            timer1.Stop();
+            timer.Reset();
+            timer.Stop();
             return result;
         }
 
-        public virtual bool WaitForRes(uint canId, bool isExtern, byte[] data, int msCount)
+        public virtual bool WaitForRes(uint canId, bool isExtend, byte[] data, int msCount)
         {
             byte[] resData = null;
-            return WaitForRes(canId, isExtern, data, msCount, ref resData);
+            return WaitForRes(canId, isExtend, data, msCount, ref resData);
         }
 
         public virtual bool WaitForRes(CanUpdateCMD cmd, int msCount)
@@ -183,14 +182,14 @@ namespace CanTest.UpdateProtocol
         /// the index of the first pattern matched, or -1 on timeout. A payload mismatch moves on to
         /// the next pattern instead of failing.
         /// </summary>
-        public virtual int WaitForMulitRes(ref CanUpdateCMD[] canUpdateCMDs, int msCount, ref byte[] resData)
+        public virtual int WaitForMultiRes(ref CanUpdateCMD[] canUpdateCMDs, int msCount, ref byte[] resData)
         {
             int result = -1;
             resData = null;
             int index = 0;
-            Stopwatch timer1 = Stopwatch.StartNew();
+            Stopwatch timer = Stopwatch.StartNew();
 
-            while (timer1.ElapsedMilliseconds < msCount)
+            while (timer.ElapsedMilliseconds < msCount)
             {
                 if (MainWindow.canHelper.CanMsgFrameRxBuffer.IsEmpty == false)
                 {
@@ -223,7 +222,7 @@ namespace CanTest.UpdateProtocol
                             } while (index < canUpdateCMDs[i].Data.Length);
                             if (index == canUpdateCMDs[i].Data.Length)
                             {
-                                timer1.Stop();
+                                timer.Stop();
                                 MainWindow.canHelper.CanMsgFrameRxBuffer.Clear();
                                 result = i;
                                 return result;

@@ -20,7 +20,7 @@ namespace CanTest.UpdateProtocol
             int ret = -1;
             byte[]  rsData = null;
 
-            canA2.CanA2Init(CanTxID, IsCanTxExtern, CanRxID, IsCanRxExtern, false);
+            canA2.CanA2Init(CanTxID, IsCanTxExtend, CanRxID, IsCanRxExtend, false);
 
             //设置超时时间
             canA1.msTimeOutCount = msTimeOutCount;
@@ -28,7 +28,7 @@ namespace CanTest.UpdateProtocol
             canA2.msEraseTimeOutCount = msEraseTimeOutCount;
 
             //初始化协议试探数据的比对数组
-            CanUpdateCMD[] CanUpdateCMDs = new CanUpdateCMD[2] { canA1.HandshakeRsCMD, canA2.HandshakeRsCMD };
+            CanUpdateCMD[] canUpdateCMDs = new CanUpdateCMD[2] { canA1.HandshakeRsCMD, canA2.HandshakeRsCMD };
 
             MainWindow.dataModels.StatusMsg = (string)App.Current.FindResource("MsgUpdateHandshake");
             //刷新速度过快会让MainWindow.canHelper.IsDeviceConnected变量赋值未来得及执行就改变为了false 导致协议初始化提示错误
@@ -40,20 +40,18 @@ namespace CanTest.UpdateProtocol
                     MainWindow.canHelper.CanSendData(canA1.HandshakeCMD.CanId, canA1.HandshakeCMD.IsExtend, canA1.HandshakeCMD.Data);
                     MainWindow.canHelper.CanSendData(canA2.HandshakeCMD.CanId, canA2.HandshakeCMD.IsExtend, canA2.HandshakeCMD.Data);
 
-                    ret = WaitForMulitRes(ref CanUpdateCMDs, 100, ref rsData);
+                    ret = WaitForMultiRes(ref canUpdateCMDs, 100, ref rsData);
 
                     if (Enum.IsDefined(typeof(CanUpdateProtocol), ret))
                     {
                         result = (CanUpdateProtocol)ret;
+                        if(result == CanUpdateProtocol.A2)
                         {
-                            if(result == CanUpdateProtocol.A2)
+                            // An A2 reply with an unknown chip code ends detection at once
+                            // instead of retrying.
+                            if(canA2.CheckMCU(rsData)== false)
                             {
-                                // An A2 reply with an unknown chip code ends detection at once
-                                // instead of retrying.
-                                if(canA2.CheckMCU(rsData)== false)
-                                {
-                                    return CanUpdateProtocol.None;
-                                }
+                                return CanUpdateProtocol.None;
                             }
                         }
 
@@ -77,7 +75,6 @@ namespace CanTest.UpdateProtocol
             MainWindow.canHelper.CanDeviceDisableFilter();
             MainWindow.dataModels.FlagUpdating = false;
             MainWindow.dataModels.StatusMsg = (string)App.Current.FindResource("MsgUpdateError");
-            return;
         }
 
 

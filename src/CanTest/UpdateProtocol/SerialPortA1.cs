@@ -30,9 +30,9 @@ namespace CanTest.UpdateProtocol
 
             int dataLen = res.Length;
             int index = 0;
-            Stopwatch timer1 = Stopwatch.StartNew();
+            Stopwatch timer = Stopwatch.StartNew();
 
-            while (timer1.ElapsedMilliseconds < msCount)
+            while (timer.ElapsedMilliseconds < msCount)
             {
                 if (MainWindow.spHelper.DataBuffer.IsEmpty == false)
                 {
@@ -47,7 +47,7 @@ namespace CanTest.UpdateProtocol
                     MainWindow.spHelper.DataBuffer.PopFront();
                     if (index == dataLen)
                     {
-                        timer1.Stop();
+                        timer.Stop();
                         result = true;
                         return result;
                     }
@@ -134,13 +134,12 @@ namespace CanTest.UpdateProtocol
                     // Only records of type 0x00, 0x01 or 0x04, read from byte 3, are sent. The
                     // rest are skipped, but they still count in the progress total.
                     if (Data[i][3] == 0x04 || Data[i][3] == 0x00 || Data[i][3] == 0x01)
- 
                     {
                         MainWindow.spHelper.sPort.Write(Data[i], 0, Data[i].Length);
 
                         if (WaitForRes(transdataRs, msTimeOutCount))
                         {
-                            MainWindow.dataModels.UpdatePercentageValue = ((double)(i + 1)) / ((double)Data.Count);
+                            MainWindow.dataModels.UpdatePercentageValue = (i + 1d) / Data.Count;
                         }
                         else
                         {
